@@ -1,0 +1,270 @@
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using System.Reflection.Emit;
+using System.Runtime.InteropServices;
+
+public partial class BinaryOperationEvaluator
+{
+    readonly Dictionary<uint, OpcodeHandler> handlers;
+    readonly Module module;
+    readonly long baseAddress;
+    int instructionIndex;
+    Type currentType;
+    Stack<AccessorBase> frames;
+    static readonly Dictionary<int, object> constantCache = new Dictionary<int, object>();
+    static readonly Dictionary<MethodBase, DynamicMethod> dynamicMethodCache = new Dictionary<MethodBase, DynamicMethod>();
+    List<IOperand> argumentValues = new List<IOperand>();
+    List<ExceptionClause> clauseList = new List<ExceptionClause>();
+    Stack<ExceptionClause> clauseStack = new Stack<ExceptionClause>();
+    Stack<int> indexStack = new Stack<int>();
+    Exception pendingException;
+    BasicBlock currentBlock;
+    List<IntPtr> allocations = new List<IntPtr>();
+
+    void PushValue(IOperand e) => this.frames.Push(e.ToAccessor());
+
+	IOperand PopValue() => this.frames.Pop();
+
+	IOperand PeekValue() => this.frames.Peek();
+
+	byte ReadByte()
+	{
+		// Each read advances instructionIndex by the width it read, so the order of reads must
+		// match the encoded layout.
+		byte result = Marshal.ReadByte(new IntPtr(this.baseAddress + this.instructionIndex));
+		this.instructionIndex += 1;
+		return result;
+	}
+
+	short ReadInt16()
+	{
+		short result = Marshal.ReadInt16(new IntPtr(this.baseAddress + this.instructionIndex));
+		this.instructionIndex += 2;
+		return result;
+	}
+
+	int ReadInt32()
+	{
+		int result = Marshal.ReadInt32(new IntPtr(this.baseAddress + this.instructionIndex));
+		this.instructionIndex += 4;
+		return result;
+	}
+
+	long ReadInt64()
+	{
+		long result = Marshal.ReadInt64(new IntPtr(this.baseAddress + this.instructionIndex));
+		this.instructionIndex += 8;
+		return result;
+	}
+
+	/// <summary>
+	/// The four bytes are reinterpreted as a float rather than converted numerically.
+	/// </summary>
+	float ReadSingle() => BitConverter.ToSingle(BitConverter.GetBytes(this.ReadInt32()), 0);
+
+	double ReadDouble() => BitConverter.ToDouble(BitConverter.GetBytes(this.ReadInt64()), 0);
+
+	void ReadExceptionClauses()
+	{
+		// The record layout is a kind byte followed by four Int32 values, 17 bytes in all.
+		byte kind = this.ReadByte();
+		int primary = this.ReadInt32();
+		int secondary = this.ReadInt32();
+		int handlerOffset = this.ReadInt32();
+		int handlerArgument = this.ReadInt32();
+
+		ExceptionClause clause = null;
+		for (int i = 0; i < this.clauseList.Count; i++)
+		{
+			ExceptionClause existing = this.clauseList[i];
+			// Records with the same primary and secondary values share one clause, so several
+			// handlers can attach to the same region.
+			if (existing.GetPrimary() == primary && existing.GetSecondary() == secondary)
+			{
+				clause = existing;
+				break;
+			}
+		}
+
+		if (clause == null)
+		{
+			clause = new ExceptionClause(primary, secondary);
+			bool inserted = false;
+			for (int i = 0; i < this.clauseList.Count; i++)
+			{
+				ExceptionClause other = this.clauseList[i];
+				// New clauses go before the first clause that CompareSlots ranks after them, and
+				// equal ones go after it. This keeps clauseList sorted as long as it was sorted to
+				// begin with.
+				if (clause.CompareSlots(other) < 0)
+				{
+					this.clauseList.Insert(i, clause);
+					inserted = true;
+					break;
+				}
+			}
+			if (!inserted)
+			{
+				this.clauseList.Add(clause);
+			}
+		}
+
+		// The handler is added whether the clause was just created or found, so duplicate records
+		// add duplicate handlers.
+		clause.Add(kind, handlerOffset, handlerArgument);
+	}
+
+	TypeCode GetCommonTypeCode(IOperand e, IOperand b)
+	{
+		TypeCode leftType = e.GetTypeCode();
+		TypeCode rightType = b.GetTypeCode();
+
+		// Empty means the pair cannot be added, and ApplyBinaryOperation then throws
+		// InvalidOperationException.
+		if (leftType == TypeCode.Empty || leftType == TypeCode.Object
+			|| rightType == TypeCode.Empty || rightType == TypeCode.Object)
+		{
+			return TypeCode.Empty;
+		}
+
+		// UInt32 and UInt64 stand for pointer operands here. A 32-bit pointer pairs only with an
+		// Int32 offset, and a 64-bit pointer with an Int32 or Int64 offset.
+		if (leftType == TypeCode.UInt32)
+		{
+			return rightType == TypeCode.Int32 ? leftType : TypeCode.Empty;
+		}
+		if (rightType == TypeCode.UInt32)
+		{
+			return leftType == TypeCode.Int32 ? rightType : TypeCode.Empty;
+		}
+
+		if (leftType == TypeCode.UInt64)
+		{
+			return rightType == TypeCode.Int32 || rightType == TypeCode.Int64 ? leftType : TypeCode.Empty;
+		}
+		if (rightType == TypeCode.UInt64)
+		{
+			return leftType == TypeCode.Int32 || leftType == TypeCode.Int64 ? leftType : TypeCode.Empty;
+		}
+
+		// For plain numbers the wider kind wins, in the order Double, Single, Int64, Int32.
+		if (leftType == TypeCode.Double || rightType == TypeCode.Double)
+		{
+			return TypeCode.Double;
+		}
+		if (leftType == TypeCode.Single || rightType == TypeCode.Single)
+		{
+			return TypeCode.Single;
+		}
+		if (leftType == TypeCode.Int64 || rightType == TypeCode.Int64)
+		{
+			return TypeCode.Int64;
+		}
+		return TypeCode.Int32;
+	}
+
+	/// <summary>
+	/// o turns on overflow checking and c selects unsigned operands. For example, with both set,
+	/// 0xFFFFFFFF + 1 throws OverflowException. With o clear the sum wraps to 0.
+	/// </summary>
+	unsafe IOperand ApplyBinaryOperation(IOperand e, IOperand b, bool o, bool c)
+	{
+		TypeCode commonType = GetCommonTypeCode(e, b);
+		switch (commonType)
+		{
+			case TypeCode.Int32:
+			{
+				int sum;
+				if (c)
+				{
+					uint left = e.ToUInt32();
+					uint right = b.ToUInt32();
+					// The unsigned sum is cast back to int bit for bit, and this cast never
+					// throws.
+					sum = (int)(o ? checked(left + right) : left + right);
+				}
+				else
+				{
+					int left = e.ToInt32();
+					int right = b.ToInt32();
+					sum = o ? checked(left + right) : left + right;
+				}
+				return new Int32Value(sum);
+			}
+			case TypeCode.UInt32:
+			{
+				int address;
+				if (c)
+				{
+					uint left = e.ToUInt32();
+					uint right = b.ToUInt32();
+					address = (int)(o ? checked(left + right) : left + right);
+				}
+				else
+				{
+					int left = e.ToInt32();
+					int right = b.ToInt32();
+					address = o ? checked(left + right) : left + right;
+				}
+				// The pointer is whichever operand carries the common type, because the other is
+				// the integer offset. The new pointer keeps that operand's target type.
+				ManagedPointer pointer = e.GetTypeCode() != commonType ? (ManagedPointer)b : (ManagedPointer)e;
+				object boxed = Pointer.Box(new IntPtr(address).ToPointer(), pointer.GetTargetType());
+				return new ManagedPointer(boxed, pointer.GetTargetType());
+			}
+			case TypeCode.Int64:
+			{
+				long sum;
+				if (c)
+				{
+					ulong left = e.ToUInt64();
+					ulong right = b.ToUInt64();
+					sum = (long)(o ? checked(left + right) : left + right);
+				}
+				else
+				{
+					long left = e.ToInt642();
+					long right = b.ToInt642();
+					sum = o ? checked(left + right) : left + right;
+				}
+				return new Int64Value(sum);
+			}
+			case TypeCode.UInt64:
+			{
+				long address;
+				if (c)
+				{
+					ulong left = e.ToUInt64();
+					ulong right = b.ToUInt64();
+					address = (long)(o ? checked(left + right) : left + right);
+				}
+				else
+				{
+					long left = e.ToInt642();
+					long right = b.ToInt642();
+					address = o ? checked(left + right) : left + right;
+				}
+				ManagedPointer pointer = e.GetTypeCode() != commonType ? (ManagedPointer)b : (ManagedPointer)e;
+				object boxed = Pointer.Box(new IntPtr(address).ToPointer(), pointer.GetTargetType());
+				return new ManagedPointer(boxed, pointer.GetTargetType());
+			}
+			case TypeCode.Single:
+			{
+				// In unsigned mode the floating operands are dereferenced before they are
+				// converted.
+				float left = (c ? e.Dereference() : e).ToSingle();
+				float right = (c ? b.Dereference() : b).ToSingle();
+				return new SingleValue(left + right);
+			}
+			case TypeCode.Double:
+			{
+				double left = (c ? e.Dereference() : e).ToDouble();
+				double right = (c ? b.Dereference() : b).ToDouble();
+				return new DoubleValue(left + right);
+			}
+			default:
+				throw new InvalidOperationException();
+		}
+	}
+}
