@@ -22,6 +22,84 @@ public partial class BinaryOperationEvaluator
     BasicBlock currentBlock;
     List<IntPtr> allocations = new List<IntPtr>();
 
+	public BinaryOperationEvaluator(Module module, long baseAddress)
+	{
+		this.module = module;
+		this.baseAddress = baseAddress;
+		this.frames = new Stack<AccessorBase>();
+		this.handlers = new Dictionary<uint, OpcodeHandler>
+		{
+			[(uint)OpCodes.Ldarg_S.Value] = () => this.PushValue(this.argumentValues[this.ReadByte()]),
+			[(uint)OpCodes.Ldc_I4.Value] = () => this.PushValue(new Int32Value(this.ReadInt32())),
+			[(uint)OpCodes.Ldc_I8.Value] = () => this.PushValue(new Int64Value(this.ReadInt64())),
+			[(uint)OpCodes.Ldc_R4.Value] = () => this.PushValue(new SingleValue(this.ReadSingle())),
+			[(uint)OpCodes.Ldc_R8.Value] = () => this.PushValue(new DoubleValue(this.ReadDouble())),
+			[(uint)OpCodes.Dup.Value] = () => this.PushValue(this.PeekValue()),
+			[(uint)OpCodes.Add.Value] = () => this.ApplyToTop((e, b) => this.ApplyBinaryOperation(e, b, false, false)),
+			[(uint)OpCodes.Add_Ovf.Value] = () => this.ApplyToTop((e, b) => this.ApplyBinaryOperation(e, b, true, false)),
+			[(uint)OpCodes.Add_Ovf_Un.Value] = () => this.ApplyToTop((e, b) => this.ApplyBinaryOperation(e, b, true, true)),
+			[(uint)OpCodes.Sub.Value] = () => this.ApplyToTop((e, b) => this.SubtractOperands(e, b, false, false)),
+			[(uint)OpCodes.Sub_Ovf.Value] = () => this.ApplyToTop((e, b) => this.SubtractOperands(e, b, true, false)),
+			[(uint)OpCodes.Sub_Ovf_Un.Value] = () => this.ApplyToTop((e, b) => this.SubtractOperands(e, b, true, true)),
+			[(uint)OpCodes.Mul.Value] = () => this.ApplyToTop((e, b) => this.MultiplyOperands(e, b, false, false)),
+			[(uint)OpCodes.Mul_Ovf.Value] = () => this.ApplyToTop((e, b) => this.MultiplyOperands(e, b, true, false)),
+			[(uint)OpCodes.Mul_Ovf_Un.Value] = () => this.ApplyToTop((e, b) => this.MultiplyOperands(e, b, true, true)),
+			[(uint)OpCodes.Div.Value] = () => this.ApplyToTop((e, b) => this.DivideOperands(e, b, false)),
+			[(uint)OpCodes.Div_Un.Value] = () => this.ApplyToTop((e, b) => this.DivideOperands(e, b, true)),
+			[(uint)OpCodes.Rem.Value] = () => this.ApplyToTop((e, b) => this.RemainderOperands(e, b, false)),
+			[(uint)OpCodes.Rem_Un.Value] = () => this.ApplyToTop((e, b) => this.RemainderOperands(e, b, true)),
+		};
+	}
+
+	/// <summary>
+	/// The code starts with an Int16 count of 17-byte clause records. Every offset counts bytes from
+	/// baseAddress, header included. An exception goes to the innermost clause around the failing
+	/// opcode that has a handler for it, and leaves Run when there is none.
+	/// </summary>
+	public IOperand Run(params IOperand[] arguments)
+	{
+		this.argumentValues.AddRange(arguments);
+		short count = this.ReadInt16();
+		for (int i = 0; i < count; i++)
+		{
+			this.ReadExceptionClauses();
+		}
+		while (true)
+		{
+			int offset = this.instructionIndex;
+			try
+			{
+				byte opcode = this.ReadByte();
+				if (opcode == OpCodes.Ret.Value)
+				{
+					return this.PopValue();
+				}
+				this.handlers[opcode]();
+			}
+			catch (Exception exception)
+			{
+				this.pendingException = exception;
+				int handlerOffset = -1;
+				for (int i = 0; i < this.clauseList.Count && handlerOffset < 0; i++)
+				{
+					handlerOffset = this.clauseList[i].FindHandler(offset, exception, this.module);
+				}
+				if (handlerOffset < 0)
+				{
+					throw;
+				}
+				this.frames.Clear();
+				this.instructionIndex = handlerOffset;
+			}
+		}
+	}
+
+	void ApplyToTop(Func<IOperand, IOperand, IOperand> operation)
+	{
+		IOperand right = this.PopValue();
+		this.PushValue(operation(this.PopValue(), right));
+	}
+
     void PushValue(IOperand e) => this.frames.Push(e.ToAccessor());
 
 	IOperand PopValue() => this.frames.Pop();
