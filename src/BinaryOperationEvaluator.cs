@@ -223,7 +223,7 @@ public partial class BinaryOperationEvaluator
 		}
 		if (rightType == TypeCode.UInt64)
 		{
-			return leftType == TypeCode.Int32 || leftType == TypeCode.Int64 ? leftType : TypeCode.Empty;
+			return leftType == TypeCode.Int32 || leftType == TypeCode.Int64 ? rightType : TypeCode.Empty;
 		}
 
 		// For plain numbers the wider kind wins, in the order Double, Single, Int64, Int32.

@@ -104,6 +104,7 @@ public unsafe class BinaryOperationEvaluatorTests
 		foreach (object[] code in new[]
 		{
 			new object[] { (short)0, OpCodes.Ldarg_S, (byte)0, OpCodes.Ldc_I4, 8, OpCodes.Add, OpCodes.Ret },
+			new object[] { (short)0, OpCodes.Ldc_I8, 8L, OpCodes.Ldarg_S, (byte)0, OpCodes.Add, OpCodes.Ret },
 			new object[] { (short)0, OpCodes.Ldarg_S, (byte)0, OpCodes.Ldc_I4, -8, OpCodes.Sub, OpCodes.Ret },
 		})
 		{
