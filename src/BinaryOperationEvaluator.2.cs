@@ -158,11 +158,7 @@ public partial class BinaryOperationEvaluator
             case TypeCode.Single:
                 {
                     float leftValue = (isUnsigned ? left.Dereference() : left).ToSingle(), rightValue = (isUnsigned ? right.Dereference() : right).ToSingle();
-                    // The float product is computed in single precision and only then widened, so
-                    // the result is a DoubleValue but has float rounding. SubtractOperands and
-                    // DivideOperands return SingleValue for this case instead.
-                    double product = leftValue * rightValue;
-                    return new DoubleValue(product);
+                    return new SingleValue(leftValue * rightValue);
                 }
             case TypeCode.Double:
                 {
