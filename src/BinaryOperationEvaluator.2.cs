@@ -1,7 +1,5 @@
-#pragma warning disable
 using System;
 using System.Reflection;
-using System.Windows.Forms;
 
 public partial class BinaryOperationEvaluator
 {
