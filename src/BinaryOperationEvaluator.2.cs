@@ -72,7 +72,7 @@ public partial class BinaryOperationEvaluator
                     }
                     else
                     {
-                        long leftValue = left.ToInt642(), rightValue = right.ToInt642();
+                        long leftValue = left.ToInt64(), rightValue = right.ToInt64();
                         result = checkOverflow ? checked(leftValue - rightValue) : (leftValue - rightValue);
                     }
                     return new Int64Value(result);
@@ -87,7 +87,7 @@ public partial class BinaryOperationEvaluator
                     }
                     else
                     {
-                        long leftValue = left.ToInt642(), rightValue = right.ToInt642();
+                        long leftValue = left.ToInt64(), rightValue = right.ToInt64();
                         offset = checkOverflow ? checked(leftValue - rightValue) : (leftValue - rightValue);
                     }
                     ManagedPointer pointer = left.GetTypeCode() == typeCode ? (ManagedPointer)left : (ManagedPointer)right;
@@ -149,7 +149,7 @@ public partial class BinaryOperationEvaluator
                     }
                     else
                     {
-                        long leftValue = left.ToInt642(), rightValue = right.ToInt642();
+                        long leftValue = left.ToInt64(), rightValue = right.ToInt64();
                         return new Int64Value(checkOverflow ? checked(leftValue * rightValue) : (leftValue * rightValue));
                     }
                 }
@@ -209,7 +209,7 @@ public partial class BinaryOperationEvaluator
                     }
                     else
                     {
-                        long dividend = left.ToInt642(), divisor = right.ToInt642();
+                        long dividend = left.ToInt64(), divisor = right.ToInt64();
                         longResult = dividend / divisor;
                         return new Int64Value(longResult);
                     }
@@ -263,8 +263,8 @@ public partial class BinaryOperationEvaluator
                     }
                     else
                     {
-                        long dividend = left.ToInt642();
-                        long divisor = right.ToInt642();
+                        long dividend = left.ToInt64();
+                        long divisor = right.ToInt64();
                         long remainder = dividend % divisor;
                         return new Int64Value(remainder);
                     }

@@ -302,8 +302,8 @@ public partial class BinaryOperationEvaluator
 				}
 				else
 				{
-					long left = e.ToInt642();
-					long right = b.ToInt642();
+					long left = e.ToInt64();
+					long right = b.ToInt64();
 					sum = o ? checked(left + right) : left + right;
 				}
 				return new Int64Value(sum);
@@ -319,8 +319,8 @@ public partial class BinaryOperationEvaluator
 				}
 				else
 				{
-					long left = e.ToInt642();
-					long right = b.ToInt642();
+					long left = e.ToInt64();
+					long right = b.ToInt64();
 					address = o ? checked(left + right) : left + right;
 				}
 				ManagedPointer pointer = e.GetTypeCode() != commonType ? (ManagedPointer)b : (ManagedPointer)e;

@@ -11,7 +11,7 @@ public class DoubleValue : AccessorBase
 
 	public override TypeCode GetTypeCode() => TypeCode.Double;
 
-	public override long ToInt642() => (long)this.value;
+	public override long ToInt64() => (long)this.value;
 
 	public override double ToDouble() => this.value;
 }

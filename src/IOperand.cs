@@ -10,7 +10,7 @@ public interface IOperand
 
 	uint ToUInt32();
 
-	long ToInt642();
+	long ToInt64();
 
 	ulong ToUInt64();
 

@@ -11,7 +11,7 @@ public class Int32Value : AccessorBase
 
 	public override TypeCode GetTypeCode() => TypeCode.Int32;
 
-	public override long ToInt642() => this.value;
+	public override long ToInt64() => this.value;
 
 	public override double ToDouble() => this.value;
 }

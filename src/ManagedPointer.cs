@@ -20,7 +20,7 @@ public unsafe class ManagedPointer : AccessorBase
 
 	public override TypeCode GetTypeCode() => IntPtr.Size == 4 ? TypeCode.UInt32 : TypeCode.UInt64;
 
-	public override long ToInt642() => (long)Pointer.Unbox(this.boxed);
+	public override long ToInt64() => (long)Pointer.Unbox(this.boxed);
 
-	public override double ToDouble() => this.ToInt642();
+	public override double ToDouble() => this.ToInt64();
 }

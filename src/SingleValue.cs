@@ -11,7 +11,7 @@ public class SingleValue : AccessorBase
 
 	public override TypeCode GetTypeCode() => TypeCode.Single;
 
-	public override long ToInt642() => (long)this.value;
+	public override long ToInt64() => (long)this.value;
 
 	public override double ToDouble() => this.value;
 }

@@ -88,7 +88,7 @@ public unsafe class BinaryOperationEvaluatorTests
 	{
 		IOperand wide = Eval(OpCodes.Ldc_I4, 1, OpCodes.Ldc_I8, 2L, OpCodes.Add);
 		Assert.Equal(TypeCode.Int64, wide.GetTypeCode());
-		Assert.Equal(3L, wide.ToInt642());
+		Assert.Equal(3L, wide.ToInt64());
 		IOperand real = Eval(OpCodes.Ldc_I4, 1, OpCodes.Ldc_R8, 0.5, OpCodes.Add);
 		Assert.Equal(TypeCode.Double, real.GetTypeCode());
 		Assert.Equal(1.5, real.ToDouble());
@@ -109,7 +109,7 @@ public unsafe class BinaryOperationEvaluatorTests
 		})
 		{
 			ManagedPointer moved = Assert.IsType<ManagedPointer>(Run(code, PointerAt(0x1000)));
-			Assert.Equal(0x1008L, moved.ToInt642());
+			Assert.Equal(0x1008L, moved.ToInt64());
 			Assert.Equal(typeof(int*), moved.GetTargetType());
 		}
 	}
