@@ -35,19 +35,19 @@ public partial class BinaryOperationEvaluator
 			[(uint)OpCodes.Ldc_R4.Value] = () => this.PushValue(new SingleValue(this.ReadSingle())),
 			[(uint)OpCodes.Ldc_R8.Value] = () => this.PushValue(new DoubleValue(this.ReadDouble())),
 			[(uint)OpCodes.Dup.Value] = () => this.PushValue(this.PeekValue()),
-			[(uint)OpCodes.Add.Value] = () => this.ApplyToTop((e, b) => this.ApplyBinaryOperation(e, b, false, false)),
-			[(uint)OpCodes.Add_Ovf.Value] = () => this.ApplyToTop((e, b) => this.ApplyBinaryOperation(e, b, true, false)),
-			[(uint)OpCodes.Add_Ovf_Un.Value] = () => this.ApplyToTop((e, b) => this.ApplyBinaryOperation(e, b, true, true)),
-			[(uint)OpCodes.Sub.Value] = () => this.ApplyToTop((e, b) => this.SubtractOperands(e, b, false, false)),
-			[(uint)OpCodes.Sub_Ovf.Value] = () => this.ApplyToTop((e, b) => this.SubtractOperands(e, b, true, false)),
-			[(uint)OpCodes.Sub_Ovf_Un.Value] = () => this.ApplyToTop((e, b) => this.SubtractOperands(e, b, true, true)),
-			[(uint)OpCodes.Mul.Value] = () => this.ApplyToTop((e, b) => this.MultiplyOperands(e, b, false, false)),
-			[(uint)OpCodes.Mul_Ovf.Value] = () => this.ApplyToTop((e, b) => this.MultiplyOperands(e, b, true, false)),
-			[(uint)OpCodes.Mul_Ovf_Un.Value] = () => this.ApplyToTop((e, b) => this.MultiplyOperands(e, b, true, true)),
-			[(uint)OpCodes.Div.Value] = () => this.ApplyToTop((e, b) => this.DivideOperands(e, b, false)),
-			[(uint)OpCodes.Div_Un.Value] = () => this.ApplyToTop((e, b) => this.DivideOperands(e, b, true)),
-			[(uint)OpCodes.Rem.Value] = () => this.ApplyToTop((e, b) => this.RemainderOperands(e, b, false)),
-			[(uint)OpCodes.Rem_Un.Value] = () => this.ApplyToTop((e, b) => this.RemainderOperands(e, b, true)),
+			[(uint)OpCodes.Add.Value] = () => this.ApplyToTop((left, right) => this.ApplyBinaryOperation(left, right, false, false)),
+			[(uint)OpCodes.Add_Ovf.Value] = () => this.ApplyToTop((left, right) => this.ApplyBinaryOperation(left, right, true, false)),
+			[(uint)OpCodes.Add_Ovf_Un.Value] = () => this.ApplyToTop((left, right) => this.ApplyBinaryOperation(left, right, true, true)),
+			[(uint)OpCodes.Sub.Value] = () => this.ApplyToTop((left, right) => this.SubtractOperands(left, right, false, false)),
+			[(uint)OpCodes.Sub_Ovf.Value] = () => this.ApplyToTop((left, right) => this.SubtractOperands(left, right, true, false)),
+			[(uint)OpCodes.Sub_Ovf_Un.Value] = () => this.ApplyToTop((left, right) => this.SubtractOperands(left, right, true, true)),
+			[(uint)OpCodes.Mul.Value] = () => this.ApplyToTop((left, right) => this.MultiplyOperands(left, right, false, false)),
+			[(uint)OpCodes.Mul_Ovf.Value] = () => this.ApplyToTop((left, right) => this.MultiplyOperands(left, right, true, false)),
+			[(uint)OpCodes.Mul_Ovf_Un.Value] = () => this.ApplyToTop((left, right) => this.MultiplyOperands(left, right, true, true)),
+			[(uint)OpCodes.Div.Value] = () => this.ApplyToTop((left, right) => this.DivideOperands(left, right, false)),
+			[(uint)OpCodes.Div_Un.Value] = () => this.ApplyToTop((left, right) => this.DivideOperands(left, right, true)),
+			[(uint)OpCodes.Rem.Value] = () => this.ApplyToTop((left, right) => this.RemainderOperands(left, right, false)),
+			[(uint)OpCodes.Rem_Un.Value] = () => this.ApplyToTop((left, right) => this.RemainderOperands(left, right, true)),
 		};
 	}
 
@@ -100,7 +100,7 @@ public partial class BinaryOperationEvaluator
 		this.PushValue(operation(this.PopValue(), right));
 	}
 
-    void PushValue(IOperand e) => this.frames.Push(e.ToAccessor());
+    void PushValue(IOperand value) => this.frames.Push(value.ToAccessor());
 
 	IOperand PopValue() => this.frames.Pop();
 
@@ -193,10 +193,10 @@ public partial class BinaryOperationEvaluator
 		clause.Add(kind, handlerOffset, handlerArgument);
 	}
 
-	TypeCode GetCommonTypeCode(IOperand e, IOperand b)
+	TypeCode GetCommonTypeCode(IOperand left, IOperand right)
 	{
-		TypeCode leftType = e.GetTypeCode();
-		TypeCode rightType = b.GetTypeCode();
+		TypeCode leftType = left.GetTypeCode();
+		TypeCode rightType = right.GetTypeCode();
 
 		// Empty means the pair cannot be added, and ApplyBinaryOperation then throws
 		// InvalidOperationException.
@@ -243,87 +243,88 @@ public partial class BinaryOperationEvaluator
 	}
 
 	/// <summary>
-	/// o turns on overflow checking and c selects unsigned operands. For example, with both set,
-	/// 0xFFFFFFFF + 1 throws OverflowException. With o clear the sum wraps to 0.
+	/// checkOverflow turns on overflow checking and isUnsigned selects unsigned operands. For example,
+	/// with both set, 0xFFFFFFFF + 1 throws OverflowException. With checkOverflow clear the sum wraps
+	/// to 0.
 	/// </summary>
-	unsafe IOperand ApplyBinaryOperation(IOperand e, IOperand b, bool o, bool c)
+	unsafe IOperand ApplyBinaryOperation(IOperand left, IOperand right, bool checkOverflow, bool isUnsigned)
 	{
-		TypeCode commonType = GetCommonTypeCode(e, b);
+		TypeCode commonType = GetCommonTypeCode(left, right);
 		switch (commonType)
 		{
 			case TypeCode.Int32:
 			{
 				int sum;
-				if (c)
+				if (isUnsigned)
 				{
-					uint left = e.ToUInt32();
-					uint right = b.ToUInt32();
+					uint leftValue = left.ToUInt32();
+					uint rightValue = right.ToUInt32();
 					// The unsigned sum is cast back to int bit for bit, and this cast never
 					// throws.
-					sum = (int)(o ? checked(left + right) : left + right);
+					sum = (int)(checkOverflow ? checked(leftValue + rightValue) : leftValue + rightValue);
 				}
 				else
 				{
-					int left = e.ToInt32();
-					int right = b.ToInt32();
-					sum = o ? checked(left + right) : left + right;
+					int leftValue = left.ToInt32();
+					int rightValue = right.ToInt32();
+					sum = checkOverflow ? checked(leftValue + rightValue) : leftValue + rightValue;
 				}
 				return new Int32Value(sum);
 			}
 			case TypeCode.UInt32:
 			{
 				int address;
-				if (c)
+				if (isUnsigned)
 				{
-					uint left = e.ToUInt32();
-					uint right = b.ToUInt32();
-					address = (int)(o ? checked(left + right) : left + right);
+					uint leftValue = left.ToUInt32();
+					uint rightValue = right.ToUInt32();
+					address = (int)(checkOverflow ? checked(leftValue + rightValue) : leftValue + rightValue);
 				}
 				else
 				{
-					int left = e.ToInt32();
-					int right = b.ToInt32();
-					address = o ? checked(left + right) : left + right;
+					int leftValue = left.ToInt32();
+					int rightValue = right.ToInt32();
+					address = checkOverflow ? checked(leftValue + rightValue) : leftValue + rightValue;
 				}
 				// The pointer is whichever operand carries the common type, because the other is
 				// the integer offset. The new pointer keeps that operand's target type.
-				ManagedPointer pointer = e.GetTypeCode() != commonType ? (ManagedPointer)b : (ManagedPointer)e;
+				ManagedPointer pointer = left.GetTypeCode() != commonType ? (ManagedPointer)right : (ManagedPointer)left;
 				object boxed = Pointer.Box(new IntPtr(address).ToPointer(), pointer.GetTargetType());
 				return new ManagedPointer(boxed, pointer.GetTargetType());
 			}
 			case TypeCode.Int64:
 			{
 				long sum;
-				if (c)
+				if (isUnsigned)
 				{
-					ulong left = e.ToUInt64();
-					ulong right = b.ToUInt64();
-					sum = (long)(o ? checked(left + right) : left + right);
+					ulong leftValue = left.ToUInt64();
+					ulong rightValue = right.ToUInt64();
+					sum = (long)(checkOverflow ? checked(leftValue + rightValue) : leftValue + rightValue);
 				}
 				else
 				{
-					long left = e.ToInt64();
-					long right = b.ToInt64();
-					sum = o ? checked(left + right) : left + right;
+					long leftValue = left.ToInt64();
+					long rightValue = right.ToInt64();
+					sum = checkOverflow ? checked(leftValue + rightValue) : leftValue + rightValue;
 				}
 				return new Int64Value(sum);
 			}
 			case TypeCode.UInt64:
 			{
 				long address;
-				if (c)
+				if (isUnsigned)
 				{
-					ulong left = e.ToUInt64();
-					ulong right = b.ToUInt64();
-					address = (long)(o ? checked(left + right) : left + right);
+					ulong leftValue = left.ToUInt64();
+					ulong rightValue = right.ToUInt64();
+					address = (long)(checkOverflow ? checked(leftValue + rightValue) : leftValue + rightValue);
 				}
 				else
 				{
-					long left = e.ToInt64();
-					long right = b.ToInt64();
-					address = o ? checked(left + right) : left + right;
+					long leftValue = left.ToInt64();
+					long rightValue = right.ToInt64();
+					address = checkOverflow ? checked(leftValue + rightValue) : leftValue + rightValue;
 				}
-				ManagedPointer pointer = e.GetTypeCode() != commonType ? (ManagedPointer)b : (ManagedPointer)e;
+				ManagedPointer pointer = left.GetTypeCode() != commonType ? (ManagedPointer)right : (ManagedPointer)left;
 				object boxed = Pointer.Box(new IntPtr(address).ToPointer(), pointer.GetTargetType());
 				return new ManagedPointer(boxed, pointer.GetTargetType());
 			}
@@ -331,15 +332,15 @@ public partial class BinaryOperationEvaluator
 			{
 				// In unsigned mode the floating operands are dereferenced before they are
 				// converted.
-				float left = (c ? e.Dereference() : e).ToSingle();
-				float right = (c ? b.Dereference() : b).ToSingle();
-				return new SingleValue(left + right);
+				float leftValue = (isUnsigned ? left.Dereference() : left).ToSingle();
+				float rightValue = (isUnsigned ? right.Dereference() : right).ToSingle();
+				return new SingleValue(leftValue + rightValue);
 			}
 			case TypeCode.Double:
 			{
-				double left = (c ? e.Dereference() : e).ToDouble();
-				double right = (c ? b.Dereference() : b).ToDouble();
-				return new DoubleValue(left + right);
+				double leftValue = (isUnsigned ? left.Dereference() : left).ToDouble();
+				double rightValue = (isUnsigned ? right.Dereference() : right).ToDouble();
+				return new DoubleValue(leftValue + rightValue);
 			}
 			default:
 				throw new InvalidOperationException();
