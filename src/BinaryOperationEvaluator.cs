@@ -11,7 +11,7 @@ public partial class BinaryOperationEvaluator
     readonly long baseAddress;
     int instructionIndex;
     Type currentType;
-    Stack<AccessorBase> frames;
+    Stack<AccessorBase> evaluationStack;
     static readonly Dictionary<int, object> constantCache = new Dictionary<int, object>();
     static readonly Dictionary<MethodBase, DynamicMethod> dynamicMethodCache = new Dictionary<MethodBase, DynamicMethod>();
     List<IOperand> argumentValues = new List<IOperand>();
@@ -26,7 +26,7 @@ public partial class BinaryOperationEvaluator
 	{
 		this.module = module;
 		this.baseAddress = baseAddress;
-		this.frames = new Stack<AccessorBase>();
+		this.evaluationStack = new Stack<AccessorBase>();
 		this.handlers = new Dictionary<uint, OpcodeHandler>
 		{
 			[(uint)OpCodes.Ldarg_S.Value] = () => this.PushValue(this.argumentValues[this.ReadByte()]),
@@ -62,7 +62,7 @@ public partial class BinaryOperationEvaluator
 		short count = this.ReadInt16();
 		for (int i = 0; i < count; i++)
 		{
-			this.ReadExceptionClauses();
+			this.ReadExceptionClause();
 		}
 		while (true)
 		{
@@ -88,7 +88,7 @@ public partial class BinaryOperationEvaluator
 				{
 					throw;
 				}
-				this.frames.Clear();
+				this.evaluationStack.Clear();
 				this.instructionIndex = handlerOffset;
 			}
 		}
@@ -100,11 +100,11 @@ public partial class BinaryOperationEvaluator
 		this.PushValue(operation(this.PopValue(), right));
 	}
 
-    void PushValue(IOperand value) => this.frames.Push(value.ToAccessor());
+    void PushValue(IOperand value) => this.evaluationStack.Push(value.ToAccessor());
 
-	IOperand PopValue() => this.frames.Pop();
+	IOperand PopValue() => this.evaluationStack.Pop();
 
-	IOperand PeekValue() => this.frames.Peek();
+	IOperand PeekValue() => this.evaluationStack.Peek();
 
 	byte ReadByte()
 	{
@@ -143,7 +143,7 @@ public partial class BinaryOperationEvaluator
 
 	double ReadDouble() => BitConverter.ToDouble(BitConverter.GetBytes(this.ReadInt64()), 0);
 
-	void ReadExceptionClauses()
+	void ReadExceptionClause()
 	{
 		// The record layout is a kind byte followed by four Int32 values, 17 bytes in all.
 		byte kind = this.ReadByte();
