@@ -10,7 +10,6 @@ public partial class BinaryOperationEvaluator
     /// </summary>
     private unsafe IOperand SubtractOperands(IOperand left, IOperand right, bool checkOverflow, bool isUnsigned)
     {
-        uint leftUnsigned = default(uint), rightUnsigned = default(uint);
         TypeCode typeCode = GetCommonTypeCode(left, right);
         switch (typeCode)
         {
@@ -19,10 +18,10 @@ public partial class BinaryOperationEvaluator
                     int result;
                     if (isUnsigned)
                     {
-                        leftUnsigned = left.ToUInt32();
-                        rightUnsigned = right.ToUInt32();
+                        uint leftUnsigned = left.ToUInt32();
+                        uint rightUnsigned = right.ToUInt32();
                         // The subtraction is done in uint so that checked mode catches unsigned
-                        // underflow. The cast back to int reinterpretes the bits, so 1 - 2 gives
+                        // underflow. The cast back to int reinterprets the bits, so 1 - 2 gives
                         // -1 when unchecked.
                         result = (int)(checkOverflow ? checked(leftUnsigned - rightUnsigned) : (leftUnsigned - rightUnsigned));
                     }
@@ -119,24 +118,22 @@ public partial class BinaryOperationEvaluator
     /// </summary>
     private IOperand MultiplyOperands(IOperand left, IOperand right, bool checkOverflow, bool isUnsigned)
     {
-        uint leftUnsigned = default(uint), rightUnsigned = default(uint);
-        int leftSigned = default(int), rightSigned = default(int);
         switch (GetCommonTypeCode(left, right))
         {
             case TypeCode.Int32:
                 {
                     if (isUnsigned)
                     {
-                        leftUnsigned = left.ToUInt32();
-                        rightUnsigned = right.ToUInt32();
+                        uint leftUnsigned = left.ToUInt32();
+                        uint rightUnsigned = right.ToUInt32();
                         // Checked unsigned multiplication throws when the full product exceeds
                         // uint.MaxValue, e.g. 0x10000 * 0x10000; unchecked keeps the low 32 bits.
                         return new Int32Value((int)(checkOverflow ? checked(leftUnsigned * rightUnsigned) : (leftUnsigned * rightUnsigned)));
                     }
                     else
                     {
-                        leftSigned = left.ToInt32();
-                        rightSigned = right.ToInt32();
+                        int leftSigned = left.ToInt32();
+                        int rightSigned = right.ToInt32();
                         return new Int32Value(checkOverflow ? checked(leftSigned * rightSigned) : (leftSigned * rightSigned));
                     }
                 }
@@ -173,8 +170,6 @@ public partial class BinaryOperationEvaluator
     /// </summary>
     private IOperand DivideOperands(IOperand left, IOperand right, bool isUnsigned)
     {
-        int intResult = default(int);
-        long longResult = default(long);
         switch (GetCommonTypeCode(left, right))
         {
             case TypeCode.Int32:
@@ -186,16 +181,14 @@ public partial class BinaryOperationEvaluator
                         // no check is done here. The quotient's bits are stored as a signed
                         // Int32Value.
                         uint quotient = dividend / divisor;
-                        intResult = (int)quotient;
-                        return new Int32Value(intResult);
+                        return new Int32Value((int)quotient);
                     }
                     else
                     {
                         int dividend = left.ToInt32(), divisor = right.ToInt32();
                         // Besides a zero divisor, int.MinValue / -1 throws OverflowException; the
                         // same holds for long in the 64-bit branch.
-                        intResult = dividend / divisor;
-                        return new Int32Value(intResult);
+                        return new Int32Value(dividend / divisor);
                     }
                 }
             case TypeCode.Int64:
@@ -204,14 +197,12 @@ public partial class BinaryOperationEvaluator
                     {
                         ulong dividend = left.ToUInt64(), divisor = right.ToUInt64();
                         ulong quotient = dividend / divisor;
-                        longResult = (long)quotient;
-                        return new Int64Value(longResult);
+                        return new Int64Value((long)quotient);
                     }
                     else
                     {
                         long dividend = left.ToInt64(), divisor = right.ToInt64();
-                        longResult = dividend / divisor;
-                        return new Int64Value(longResult);
+                        return new Int64Value(dividend / divisor);
                     }
                 }
             case TypeCode.Single:
