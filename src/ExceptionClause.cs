@@ -43,7 +43,7 @@ public class ExceptionClause
 		}
 		foreach (var handler in this.handlers)
 		{
-			if (handler.kind == 0 && module.ResolveType(handler.handlerArgument).IsInstanceOfType(exception))
+			if ((ExceptionHandlingClauseOptions)handler.kind == ExceptionHandlingClauseOptions.Clause && module.ResolveType(handler.handlerArgument).IsInstanceOfType(exception))
 			{
 				return handler.handlerOffset;
 			}
